@@ -402,7 +402,7 @@ public sealed class PatchService
         return p.StartsWith("WTF/", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static async Task<bool> VerifySha256Async(string filePath, string expectedSha256, CancellationToken ct)
+    internal static async Task<bool> VerifySha256Async(string filePath, string expectedSha256, CancellationToken ct)
     {
         try
         {
@@ -433,4 +433,10 @@ public sealed class PatchProgress
     public long DoneBytes { get; init; }
     public long CurrentFileBytes { get; init; }
     public long CurrentFileDoneBytes { get; init; }
+}
+
+public enum PatchPhase
+{
+    Downloading,
+    Done
 }

@@ -20,6 +20,8 @@ namespace LauncherApp.ViewModels
         public AddonItemViewModel(AddonCatalogEntry entry, bool installed, Func<AddonItemViewModel, Task> onAction)
         {
             Entry = entry;
+            Name = entry.Name;
+            Description = entry.Description;
             IsInstalled = installed;
             _onAction = onAction;
             // Needed because the field initialisers assume the install state; an item created as
@@ -28,10 +30,6 @@ namespace LauncherApp.ViewModels
         }
 
         public AddonCatalogEntry Entry { get; }
-
-        public string Name => Entry.Name;
-
-        public string Description => Entry.Description;
 
         /// <summary>
         /// An empty or blank version yields no label rather than a bare "v"; "1.2" becomes "v1.2".

@@ -13,10 +13,10 @@ namespace LauncherApp.ViewModels
     }
 
     /// <summary>
-    /// Immutable row for one add-on; a state change needs a new instance, since no property raises
-    /// change notifications.
+    /// Row for one add-on. The descriptive fields are fixed at construction; the install state,
+    /// busy flag, status text and action button raise change notifications.
     /// </summary>
-    public sealed class AddonItemViewModel : ObservableObject
+    public sealed partial class AddonItemViewModel : ObservableObject
     {
         /// <summary>
         /// Shared immutable brushes, so every row reuses the same six instances instead of

@@ -21,10 +21,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private readonly AddonCatalogService _addonService;
     private readonly System.Net.Http.HttpClient _http = new();
 
-    private static readonly Uri ManifestUri = new("https://patch.launcher-host.example/current/manifest.json");
-    private static readonly Uri NewsUri = new("https://patch.launcher-host.example/current/news.md");
-    private static readonly Uri AddonCatalogUri = new("https://patch.launcher-host.example/current/addons/catalog.json");
-    private static readonly Uri PatchBaseUri = new("https://patch.launcher-host.example/current/");
+    // LAUNCHER_PATCH_URL задаёт другой patch-сервер (например, локальную заглушку).
+    private static readonly Uri PatchBaseUri = new(Environment.GetEnvironmentVariable("LAUNCHER_PATCH_URL") is { Length: > 0 } url
+        ? url.TrimEnd('/') + "/"
+        : "https://patch.launcher-host.example/current/");
+    private static readonly Uri ManifestUri = new(PatchBaseUri, "manifest.json");
+    private static readonly Uri NewsUri = new(PatchBaseUri, "news.md");
+    private static readonly Uri AddonCatalogUri = new(PatchBaseUri, "addons/catalog.json");
 
     private enum Mode { Checking, UpdateAvailable, Updating, Ready, Error }
 
@@ -299,9 +302,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (string.IsNullOrWhiteSpace(title) && string.IsNullOrWhiteSpace(body))
                 continue;
 
-            // The divider uses the raw block index, so it is drawn above every item after the
-            // first block, even when the first block was skipped.
-            NewsItems.Add(new NewsItemViewModel(title, body, ShowDivider: i > 0));
+            // The divider and the title line follow HasTitle in the news template.
+            NewsItems.Add(new NewsItemViewModel(title, body, null, "", ""));
         }
     }
 

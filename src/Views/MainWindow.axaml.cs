@@ -56,8 +56,8 @@ public partial class MainWindow : Window
             var ok = await ConfirmDialog.Show(
                 owner: this,
                 message: "Идёт загрузка/обновление. Если закрыть лаунчер сейчас — обновление прервётся.\n\nЗакрыть лаунчер?",
-                primaryText: "Закрыть",
-                secondaryText: "Отмена");
+                okText: "Закрыть",
+                cancelText: "Отмена");
 
             if (!ok)
             {
