@@ -15,9 +15,9 @@ namespace LauncherApp.Tests;
 
 public static class TestSetup
 {
-    /// <summary>The launcher's own App under the headless platform.</summary>
+    /// <summary>The launcher's own App under the headless platform, drawing with Skia so its fonts load.</summary>
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        => AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     /// <summary>
     /// Points the launcher at the stand-in patch server (stubs/patch-server/start.sh) and keeps its
