@@ -83,7 +83,7 @@ public static class LauncherUpdateService
             {
                 // Пока лаунчер запущен, его exe занят и move не проходит — повторяем раз в секунду.
                 psi = new ProcessStartInfo("cmd.exe",
-                    $"/c for /l %i in (1,1,60) do @(move /y \"{pendingPath}\" \"{exePath}\" >nul 2>&1 && (start \"\" \"{exePath}\" & exit)) & timeout /t 1 /nobreak >nul");
+                    $"/c for /l %i in (1,1,60) do @(move /y \"{pendingPath}\" \"{exePath}\" >nul 2>&1 && (start \"\" \"{exePath}\" & exit) & timeout /t 1 /nobreak >nul)");
             }
             else
             {
