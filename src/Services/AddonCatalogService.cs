@@ -28,7 +28,7 @@ public sealed class AddonCatalogService
 
     /// <summary>Установлен, если все папки аддона есть в клиенте.</summary>
     public static bool IsInstalled(string gameRoot, AddonCatalogEntry entry)
-        => entry.Folders.Length > 0 && entry.Folders.All(f => Directory.Exists(FolderPath(gameRoot, f)));
+        => entry.Folders.Length > 0 && entry.Folders.All(f => Directory.Exists(PatchService.ToLocalPath(gameRoot, f)));
 
     /// <summary>Удаляет только папки аддона; SavedVariables в WTF не трогаем.</summary>
     public static void Uninstall(string gameRoot, AddonCatalogEntry entry)
@@ -38,7 +38,7 @@ public sealed class AddonCatalogService
             // Пустой путь — это сам корень клиента, его не удаляем.
             if (string.IsNullOrWhiteSpace(folder.Trim('/', '\\')))
                 continue;
-            var path = FolderPath(gameRoot, folder);
+            var path = PatchService.ToLocalPath(gameRoot, folder);
             if (Directory.Exists(path))
                 Directory.Delete(path, recursive: true);
         }
@@ -97,7 +97,4 @@ public sealed class AddonCatalogService
             progress.Report((done, total));
         }
     }
-
-    private static string FolderPath(string gameRoot, string folder)
-        => Path.Combine(gameRoot, folder.Replace('\\', '/').Trim('/').Replace('/', Path.DirectorySeparatorChar));
 }

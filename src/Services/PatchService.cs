@@ -364,7 +364,7 @@ public sealed class PatchService
         return Task.Delay(TimeSpan.FromSeconds(sec), ct);
     }
 
-    private static string ToLocalPath(string root, string rel)
+    internal static string ToLocalPath(string root, string rel)
     {
         var relNorm = rel.Replace('\\', '/').TrimStart('/');
         relNorm = relNorm.Replace('/', Path.DirectorySeparatorChar);
