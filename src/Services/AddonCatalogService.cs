@@ -35,8 +35,8 @@ public sealed class AddonCatalogService
     {
         foreach (var folder in entry.Folders)
         {
-            // Пустой путь — это сам корень клиента, его не удаляем.
-            if (string.IsNullOrWhiteSpace(folder.Trim('/', '\\')))
+            // Пустой путь — это сам корень клиента, его не удаляем, как и всё, что вне клиента.
+            if (string.IsNullOrWhiteSpace(folder.Trim('/', '\\')) || !PatchService.IsInsideRoot(gameRoot, folder))
                 continue;
             var path = PatchService.ToLocalPath(gameRoot, folder);
             if (Directory.Exists(path))

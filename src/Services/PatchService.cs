@@ -31,7 +31,7 @@ public sealed class PatchService
 
         foreach (var f in manifest.Files)
         {
-            if (string.IsNullOrWhiteSpace(f.Path) || f.Size <= 0)
+            if (string.IsNullOrWhiteSpace(f.Path) || f.Size <= 0 || !IsInsideRoot(gameRoot, f.Path))
                 continue;
 
             if (IsSeedOnlyLocalPath(f.Path))
@@ -62,7 +62,7 @@ public sealed class PatchService
         {
             foreach (var rel in manifest.Delete)
             {
-                if (string.IsNullOrWhiteSpace(rel) || IsProtectedLocalPath(rel))
+                if (string.IsNullOrWhiteSpace(rel) || IsProtectedLocalPath(rel) || !IsInsideRoot(gameRoot, rel))
                     continue;
 
                 var p = ToLocalPath(gameRoot, rel);
@@ -369,6 +369,13 @@ public sealed class PatchService
         var relNorm = rel.Replace('\\', '/').TrimStart('/');
         relNorm = relNorm.Replace('/', Path.DirectorySeparatorChar);
         return Path.Combine(root, relNorm);
+    }
+
+    /// <summary>Путь из манифеста ведёт внутрь папки клиента (не `..`, не другой диск и не сам корень).</summary>
+    internal static bool IsInsideRoot(string root, string rel)
+    {
+        var inside = Path.GetRelativePath(root, ToLocalPath(root, rel));
+        return inside != "." && inside != ".." && !inside.StartsWith(".." + Path.DirectorySeparatorChar) && !Path.IsPathRooted(inside);
     }
 
     private static bool IsProtectedLocalPath(string path)

@@ -27,13 +27,15 @@ public class PatchServiceTests
     }
 
     [Fact]
-    public void BuildPlan_TakesMissingAndResizedFiles_SeedsWtfOnlyWhenMissing_SkipsProtected_DeletesWhatExists()
+    public void BuildPlan_TakesMissingAndResizedFiles_SeedsWtfOnlyWhenMissing_SkipsProtectedAndOutsideTheRoot_DeletesWhatExists()
     {
         Put("Wow.exe", "12345");
         Put("Data/resized.MPQ", "short");
         Put("WTF/Config.wtf", "user settings");
         Put("Data/old.MPQ", "x");
         Put("WTF/keep.wtf", "x");
+        var outside = Path.GetFileName(_root) + "-outside";
+        Put(Path.Combine("..", outside, "x"), "x");
         var manifest = new Manifest
         {
             BaseUrl = "http://cdn.test/current/",
@@ -47,8 +49,10 @@ public class PatchServiceTests
                 new ManifestFile { Path = "Cache/x.wdb", Size = 4 },
                 new ManifestFile { Path = "LauncherApp.exe", Size = 4 },
                 new ManifestFile { Path = "bg.jpg", Size = 4 },
+                new ManifestFile { Path = "../" + outside + "/new.MPQ", Size = 4 },
+                new ManifestFile { Path = "WTF/../../" + outside + "/new.wtf", Size = 4 },
             },
-            Delete = new[] { "Data/old.MPQ", "WTF/keep.wtf", "Data/absent.MPQ" }
+            Delete = new[] { "Data/old.MPQ", "WTF/keep.wtf", "Data/absent.MPQ", "../" + outside, "Data/.." }
         };
 
         var plan = new PatchService(new HttpClient()).BuildPlan(manifest, _root);

@@ -75,6 +75,10 @@ public class ServiceTests
         Assert.True(AddonCatalogService.IsInstalled(_root, entry));
         Assert.Equal(entry.Size, lastDone);
 
+        var outside = Directory.CreateDirectory(_root + "-outside").FullName;
+        AddonCatalogService.Uninstall(_root, new AddonCatalogEntry { Folders = new[] { "../" + Path.GetFileName(outside) } });
+        Assert.True(Directory.Exists(outside));
+
         AddonCatalogService.Uninstall(_root, entry);
         Assert.False(Directory.Exists(Path.Combine(_root, "Interface", "AddOns", "Foo")));
         Assert.False(AddonCatalogService.IsInstalled(_root, entry));
