@@ -527,7 +527,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         try
         {
-            var root = AppContext.BaseDirectory;
+            var root = _gameRoot;
             var wow = Path.Combine(root, "Wow.exe");
             if (!File.Exists(wow))
             {

@@ -78,7 +78,7 @@ public class LauncherJobTests
     }
 
     [AvaloniaFact]
-    public async Task Update_BringsTheClientUpToDate_KeepsUserFiles_ThenPlayLooksBesideTheLauncher()
+    public async Task Update_BringsTheClientUpToDate_KeepsUserFiles_ThenPlayStartsItFromTheClientFolder()
     {
         var root = await OutdatedClientAsync();
         Directory.CreateDirectory(Path.Combine(root, "WTF"));
@@ -102,7 +102,7 @@ public class LauncherJobTests
         Assert.StartsWith("Версия клиента актуальна", vm.StatusText);
 
         await vm.PrimaryActionCommand.ExecuteAsync(null);
-        Assert.StartsWith("Не найден Wow.exe рядом с лаунчером", vm.StatusText);
+        Assert.DoesNotContain("Не найден Wow.exe", vm.StatusText);
     }
 
     [AvaloniaFact]
