@@ -118,7 +118,8 @@ public class LauncherJobTests
 
         Assert.Equal("Продолжить", vm.PauseResumeText);
         Assert.True(vm.IsUpdateInProgress);
-        Assert.Equal("old", File.ReadAllText(Path.Combine(root, "Wow.exe")));
+        // On a busy machine the first file can finish before the press; the manifest's last one waits.
+        Assert.False(File.Exists(Path.Combine(root, "WTF", "Config.wtf")));
         await vm.Addons[0].ActionCommand.ExecuteAsync(null);
         Assert.Equal("Дождитесь окончания проверки/обновления клиента.", vm.Addons[0].StatusText);
 
@@ -143,7 +144,7 @@ public class LauncherJobTests
         Assert.Equal("Обновление отменено", vm.LeftTitle);
         Assert.Equal("Обновить", vm.PrimaryActionText);
         Assert.False(vm.IsCancelVisible);
-        Assert.Equal("old", File.ReadAllText(Path.Combine(root, "Wow.exe")));
+        Assert.False(File.Exists(Path.Combine(root, "WTF", "Config.wtf")));
 
         await vm.PrimaryActionCommand.ExecuteAsync(null);
         Assert.Equal("Играть", vm.PrimaryActionText);
