@@ -181,7 +181,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             StatusText = "Скачиваем обновление лаунчера…";
             ProgressCaption = "Обновление лаунчера";
-            ProgressText = p.total > 0 ? $"{FormatMb(p.done)} / {FormatMb(p.total)}" : $"{FormatMb(p.done)}";
+            ProgressText = p.total > 0 ? $"{FormatMb(p.done)} / {FormatMb(p.total)}" : FormatMb(p.done);
             ProgressPercent = p.total > 0
                 ? Math.Clamp((double)p.done / p.total * 100.0, 0, 100)
                 : 0;
